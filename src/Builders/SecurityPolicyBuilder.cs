@@ -185,7 +185,7 @@ public class SecurityPolicyBuilder
 
         if (policy.AllowUnsafeHashedAttributes)
         {
-            policies.Add("unsafe-hashed-attributes");
+            policies.Add("'unsafe-hashed-attributes'");
         }
 
         // When no source applies, the entry is "directive ;", which has no sources.

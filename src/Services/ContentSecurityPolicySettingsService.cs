@@ -24,7 +24,7 @@ public class ContentSecurityPolicySettingsService : IContentSecurityPolicySettin
         // every call.
         if (_appSettings == null)
         {
-            _appSettings = _configuration.GetSection($"ContentSecurityPolicy").Get<AppSettings.ContentSecurityPolicy>();
+            _appSettings = _configuration.GetSection(AppSettings.ContentSecurityPolicy.SectionName).Get<AppSettings.ContentSecurityPolicy>();
         }
 
         return _appSettings;

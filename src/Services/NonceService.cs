@@ -22,7 +22,7 @@ public class NonceService : INonceService
     {
         return _appCaches.RequestCache.Get("cspNonce", () =>
         {
-             return GenerateSha256(GetRandomSalt(32));
+             return ToHex(GetRandomSalt(32));
         }) as string ?? string.Empty;
     }
 
@@ -41,19 +41,16 @@ public class NonceService : INonceService
     /// Turns each UTF-8 byte of value into two lowercase hex digits, so 44 Base64 characters become
     /// 88 hex characters.
     /// </summary>
-    private string GenerateSha256(string value)
+    private string ToHex(string value)
     {
-        using (var sha256 = SHA256.Create())
+        var bytes = Encoding.UTF8.GetBytes(value);
+        var stringBuilder = new StringBuilder();
+
+        for (var i = 0; i < bytes.Length; i++)
         {
-            var bytes = Encoding.UTF8.GetBytes(value);
-            var stringBuilder = new StringBuilder();
-
-            for (var i = 0; i < bytes.Length; i++)
-            {
-                stringBuilder.Append(bytes[i].ToString("x2"));
-            }
-
-            return stringBuilder.ToString();
+            stringBuilder.Append(bytes[i].ToString("x2"));
         }
+
+        return stringBuilder.ToString();
     }
 }
